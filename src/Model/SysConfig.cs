@@ -1,0 +1,7 @@
+namespace elriDor.Model
+{
+    public class SysConfig
+    {
+        public string mobileNbrsToAlert { get; set; }
+    }
+}
