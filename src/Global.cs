@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Mail;
 using System.Text;
-using System.Web;
 using Microsoft.Reporting.WinForms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -476,12 +475,12 @@ namespace elriDor
                 tokenRequest.methodType = "POST";
                 tokenRequest.headers = new Dictionary<string, string>();
                 tokenRequest.headers.Add("Content-Type", "application/x-www-form-urlencoded");
-                tokenRequest.body = "grant_type=" + HttpUtility.UrlEncode(isProduction ? PRODUCTION_grant_type : grant_type)
-                    + "&client_id=" + HttpUtility.UrlEncode(isProduction ? PRODUCTION_client_id : client_id)
-                    + "&client_secret=" + HttpUtility.UrlEncode(isProduction ? PRODUCTION_client_secret : client_secret)
-                    + "&scope=" + HttpUtility.UrlEncode(isProduction ? PRODUCTION_scope : scope)
-                    + "&username=" + HttpUtility.UrlEncode(isProduction ? PRODUCTION_username : username)
-                    + "&password=" + HttpUtility.UrlEncode(isProduction ? PRODUCTION_password : password);
+                tokenRequest.body = "grant_type=" + Uri.EscapeDataString(isProduction ? PRODUCTION_grant_type : grant_type)
+                    + "&client_id=" + Uri.EscapeDataString(isProduction ? PRODUCTION_client_id : client_id)
+                    + "&client_secret=" + Uri.EscapeDataString(isProduction ? PRODUCTION_client_secret : client_secret)
+                    + "&scope=" + Uri.EscapeDataString(isProduction ? PRODUCTION_scope : scope)
+                    + "&username=" + Uri.EscapeDataString(isProduction ? PRODUCTION_username : username)
+                    + "&password=" + Uri.EscapeDataString(isProduction ? PRODUCTION_password : password);
                 callWebService(ref tokenRequest);
                 Model.Token token = deserializeJSON<Model.Token>(tokenRequest.response);
                 if (token == null || string.IsNullOrEmpty(token.access_token))
@@ -551,6 +550,8 @@ namespace elriDor
 
         /// <summary>
         /// One request to the SMS gateway per comma-separated number; "true" when all were accepted.
+        /// Values are escaped with Uri.EscapeDataString: under Mono, HttpUtility's encoder switches
+        /// the process to the web configuration, which loses App.config's connection string.
         /// </summary>
         public string SendDirectSMS(string mobileNumbers, string message)
         {
@@ -561,8 +562,8 @@ namespace elriDor
                 {
                     Model.RestAPIRequest request = new Model.RestAPIRequest();
                     request.methodType = "GET";
-                    request.URL = SMSSender + "?username=" + HttpUtility.UrlEncode(SMSUsername) + "&password=" + HttpUtility.UrlEncode(SMSPassword)
-                        + "&from=" + HttpUtility.UrlEncode(SMSSenderID) + "&to=" + HttpUtility.UrlEncode(number.Trim()) + "&text=" + HttpUtility.UrlEncode(message);
+                    request.URL = SMSSender + "?username=" + Uri.EscapeDataString(SMSUsername) + "&password=" + Uri.EscapeDataString(SMSPassword)
+                        + "&from=" + Uri.EscapeDataString(SMSSenderID) + "&to=" + Uri.EscapeDataString(number.Trim()) + "&text=" + Uri.EscapeDataString(message);
                     callWebService(ref request);
                     if (!request.response.Trim().Equals("OK"))
                     {
