@@ -128,7 +128,7 @@ namespace elriDor
                     Global.getInstance("EOW").Log("EOWPROCESS", "IN", "CURRENT EOW TICK = " + EOWTimerTick, DateTime.Now);
                     
                     // Same config refresh as the non-business-day branch. It must run before the
-                    // checks below, because they read EOWDay, EOBDTime and ExtTrsfTime from the
+                    // checks below, because they read EOWDay, EOWTime and ExtTrsfTime from the
                     // instance.
                     Model.SOExec_Config config = Global.getInstance("EOW").getSOConfig();
                     if (config != null && config.srv_EOWMsTimeDelay != 0)
@@ -164,7 +164,7 @@ namespace elriDor
                                 // int.Parse throws if the configured hour is not a plain integer.
                                 // The outer catch then logs it and reschedules with the default
                                 // delay.
-                                if (DateTime.Now.Hour == int.Parse(Global.getInstance("EOW").EOBDTime))
+                                if (DateTime.Now.Hour == int.Parse(Global.getInstance("EOW").EOWTime))
                                 {
                                     Model.SysConfig sysConfig = Global.getInstance("EOW").getSysConfig();
                                     // An empty alert number list is treated as a failed sys-config

@@ -84,7 +84,7 @@ namespace elriDor.Tests
         [Fact]
         public void anEOWRunPaysOnItsDayAtItsHour()
         {
-            sql("UPDATE so_config SET eow_day = @p0, eow_time = @p1, eobd_time = @p1", DateTime.Now.DayOfWeek.ToString(), hour(true));
+            sql("UPDATE so_config SET eow_day = @p0, eow_time = @p1", DateTime.Now.DayOfWeek.ToString(), hour(true));
             int cafe = merchant("Cafe", 10);
             standingOrder(cafe, "EOW", iban, "Cafe Ltd", "ASTRO Bank", 0, 0, false);
             transaction("T1", cafe, 60, 0);
@@ -99,6 +99,26 @@ namespace elriDor.Tests
             Assert.NotNull(paidSO(cafe));
             Assert.Equal(1, status("T1"));
             Assert.Contains("EOW SO file : SOExec_", sms());
+        }
+
+        [Fact]
+        public void anEOWRunWaitsForEOWTimeNotEOBDTime()
+        {
+            sql("UPDATE so_config SET eow_day = @p0, eow_time = @p1, eobd_time = @p2", DateTime.Now.DayOfWeek.ToString(), hour(false), hour(true));
+            int cafe = merchant("Cafe", 10);
+            standingOrder(cafe, "EOW", iban, "Cafe Ltd", "ASTRO Bank", 0, 0, false);
+            transaction("T1", cafe, 60, 0);
+
+            run(s => s.EOWWorkProcess(null, null));
+            if (isBusinessDay())
+            {
+                Assert.Contains("EOWPROCESS | WARNING | Waiting for hour  : " + hour(false), log());
+                Assert.Equal(0, status("T1"));
+            }
+
+            sql("UPDATE so_config SET eow_time = @p0, eobd_time = @p1", hour(true), hour(false));
+            run(s => s.EOWWorkProcess(null, null));
+            Assert.Equal(isBusinessDay() ? 1 : 0, status("T1"));
         }
 
         [Fact]
