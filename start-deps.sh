@@ -23,6 +23,7 @@ start() {
     local name=$1 port=$2; shift 2
     if [ -f "$RUN/$name.pid" ]; then kill "$(cat "$RUN/$name.pid")" 2>/dev/null || true; fi
     for i in $(seq 50); do (echo >/dev/tcp/127.0.0.1/$port) 2>/dev/null || break; sleep 0.2; done
+    if (echo >/dev/tcp/127.0.0.1/$port) 2>/dev/null; then echo "port $port is taken by another program" >&2; exit 1; fi
     nohup "$@" >"$RUN/$name.log" 2>&1 &
     echo $! >"$RUN/$name.pid"
     for i in $(seq 50); do (echo >/dev/tcp/127.0.0.1/$port) 2>/dev/null && return; sleep 0.2; done
