@@ -8,14 +8,6 @@ namespace elriDor.Tests
     {
         private const string iban = "MT84MALT011000012345MTLCAST001S";
 
-        private static void run(Action<TestService> handler)
-        {
-            using (TestService service = new TestService())
-            {
-                handler(service);
-            }
-        }
-
         // The SO file that the run wrote decrypts to the CSV of its records.
         private static string soFile(string soUniqueNumber)
         {

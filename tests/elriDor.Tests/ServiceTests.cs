@@ -39,11 +39,11 @@ namespace elriDor.Tests
         public void aRunWithoutSOConfigLogsTheErrorAndFallsBackToItsDefaultDelay()
         {
             sql("DELETE FROM so_config");
-            using (TestService service = new TestService())
+            run(s =>
             {
-                service.EOBDWorkProcess(null, null);
-                service.RecWorkProcess(null, null);
-            }
+                s.EOBDWorkProcess(null, null);
+                s.RecWorkProcess(null, null);
+            });
             Assert.Contains("EOBDPROCESS | ERROR | Couldnt get so configuration-Didnt Run The Service  NEXT TICK = 2 IN 10000 ms", log());
             Assert.Contains("RecPROCESS | ERROR | Couldnt get so configuration-Didnt Run The Service  NEXT TICK = 2 IN 15000 ms", log());
         }
@@ -54,13 +54,13 @@ namespace elriDor.Tests
             int merchantID = merchant("Cafe", 0);
             standingOrder(merchantID, "RT", "MT84MALT011000012345MTLCAST001S", "Cafe Ltd", "ASTRO Bank", 0, 0, false);
             transaction("T1", merchantID, 50, 0);
-            using (TestService service = new TestService())
+            run(s =>
             {
                 sql("UPDATE so_config SET is_process_on = false");
-                service.RTWorkProcess(null, null);
+                s.RTWorkProcess(null, null);
                 sql("UPDATE so_config SET is_process_on = true, maintenance_start = LOCALTIMESTAMP - interval '1 hour', maintenance_end = LOCALTIMESTAMP + interval '1 hour'");
-                service.RTWorkProcess(null, null);
-            }
+                s.RTWorkProcess(null, null);
+            });
             Assert.Contains("RTPROCESS | OUT | isProcessON = False NEXT TICK = 2 IN 60000 ms", log());
             Assert.Contains("RTPROCESS | OUT | isProcessON = False NEXT TICK = 3 IN 60000 ms", log());
             Assert.Equal(0, status("T1"));

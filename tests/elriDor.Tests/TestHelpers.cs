@@ -89,6 +89,15 @@ namespace elriDor.Tests
             }
         }
 
+        // Runs handlers of a new service, whose timers are stopped afterwards.
+        protected static void run(Action<TestService> handlers)
+        {
+            using (TestService service = new TestService())
+            {
+                handlers(service);
+            }
+        }
+
         // What the service logged and texted since the test began.
         protected string log()
         {

@@ -25,10 +25,7 @@ namespace elriDor.Tests
         private bool runEOBD()
         {
             sql("UPDATE so_config SET eobd_time = @p0", hour(true));
-            using (TestService service = new TestService())
-            {
-                service.EOBDWorkProcess(null, null);
-            }
+            run(s => s.EOBDWorkProcess(null, null));
             if (!isBusinessDay())
             {
                 Assert.Contains("TODAY IS NOT A BUSINESS DAY", log());
