@@ -148,9 +148,12 @@ namespace elriDor
             }
         }
 
+        // The trace shows these masked, so that no password or secret reaches the log.
+        private static readonly string[] secretFields = { "SMSPassword", "client_secret", "PRODUCTION_client_secret", "password", "PRODUCTION_password" };
+
         public string getMemberVariables()
         {
-            return string.Join(", ", GetType().GetFields().Select(f => f.Name + " = " + f.GetValue(this)));
+            return string.Join(", ", GetType().GetFields().Select(f => f.Name + " = " + (secretFields.Contains(f.Name) ? "****" : f.GetValue(this))));
         }
 
         /// <summary>

@@ -245,7 +245,7 @@ namespace elriDor
 
                                                         Global.getInstance("EOW").setUtilities(utilityApp);
                                                         // With trace on, every member variable is logged.
-                                                        // That includes the credentials loaded just above.
+                                                        // The passwords and secrets loaded just above are masked.
                                                         if (Global.getInstance("EOW").isTrace)
                                                         {
                                                             Global.getInstance("EOW").Log("EOWPROCESS", "Class member variables", Global.getInstance("EOW").getMemberVariables(), DateTime.Now);
@@ -379,6 +379,10 @@ namespace elriDor
                                                                                 // loop moves on to the next record.
                                                                                 for (i = 0; i < groupedRecords.Count; i++)
                                                                                 {
+                                                                                    so = null;
+                                                                                    isError = false;
+                                                                                    error = "";
+                                                                                    SOReport = "";
                                                                                     // The stored account number is encrypted, so it is
                                                                                     // decrypted before the comparison.
                                                                                     string accNo = encDec.AesDecryptString(Global.getInstance("EOW").IXRIRIOAccountNo, "YOUR_16_CHAR_KEY");
@@ -396,11 +400,6 @@ namespace elriDor
                                                                                         // through hour 15.
                                                                                         if ((groupedRecords[i].BankName.ToUpper().Contains("ASTRO") || (!groupedRecords[i].BankName.ToUpper().Contains("ASTRO") && DateTime.Now.Hour <= int.Parse(Global.getInstance("EOW").ExtTrsfTime) && Global.getInstance("EOW").IsBusinessDay(DateTime.Now))))
                                                                                         { // if the bank is ASTRO or the Hour is into working Hour
-                                                                                            so = null;
-                                                                                            isError = false;
-                                                                                            error = "";
-                                                                                            SOReport = "";
-
                                                                                             // Finds the original history rows behind this
                                                                                             // grouped record: same merchant, SO, transaction
                                                                                             // date, and beneficiary matched while ignoring case
@@ -493,9 +492,9 @@ namespace elriDor
                                                                                         errorOccured = false;
                                                                                         Global.getInstance("false").Log("EOWPROCESS", "ERROR", "WALLET IBAN AND NOT REGISTERED AS EOBD SO", DateTime.Now);
                                                                                     }
-                                                                                    // isError and error hold the state of the most
-                                                                                    // recent record that set them. Success is logged
-                                                                                    // with SOReport.
+                                                                                    // isError and error hold this record's state, reset
+                                                                                    // at the top of the loop. Success is logged with
+                                                                                    // SOReport.
                                                                                     if (isError)
                                                                                     {
                                                                                         Global.getInstance("EOW").Log("EOWPROCESS", "ERROR", error, DateTime.Now);
@@ -916,16 +915,16 @@ namespace elriDor
                                                                             int sOFailedByTransferring = 0;
                                                                             for (i = 0; i < groupedRecords.Count; i++)
                                                                             {
+                                                                                so = null;
+                                                                                isError = false;
+                                                                                error = "";
+                                                                                SOReport = "";
                                                                                 // Transfers within ASTRO go at any hour. Transfers
                                                                                 // to other banks go only up to ExtTrsfTime, and only
                                                                                 // on a business day. Wallet SOs also pass through
                                                                                 // this check, by their BankName.
                                                                                 if ((groupedRecords[i].BankName.ToUpper().Contains("ASTRO") || (!groupedRecords[i].BankName.ToUpper().Contains("ASTRO") && DateTime.Now.Hour <= int.Parse(Global.getInstance("true").ExtTrsfTime) && Global.getInstance("true").IsBusinessDay(DateTime.Now))))
                                                                                 { // if the bank is ASTRO or the Hour is into working Hour
-                                                                                    so = null;
-                                                                                    isError = false;
-                                                                                    error = "";
-                                                                                    SOReport = "";
                                                                                     // Collects the history rows behind this grouped
                                                                                     // record. The beneficiary is matched ignoring case
                                                                                     // and surrounding spaces.
@@ -1456,6 +1455,10 @@ namespace elriDor
                                                                     int sOFailedByTransferring = 0;
                                                                     for (int i = 0; i < merchantPayments.Count; i++)
                                                                     {
+                                                                        so = null;
+                                                                        isError = false;
+                                                                        error = "";
+                                                                        SOReport = "";
                                                                         //Check if the wallet is the beneficiary of the transfer
                                                                         string accNo = encDec.AesDecryptString(Global.getInstance("false").IXRIRIOAccountNo, "YOUR_16_CHAR_KEY");
                                                                         // The last 10 characters are compared with the
@@ -1477,11 +1480,6 @@ namespace elriDor
                                                                                 // other text is logged and notified as the error.
                                                                                 if (paymentStatus.Contains("Payment Initiation And Submission Completed"))
                                                                                 {
-                                                                                    so = null;
-                                                                                    isError = false;
-                                                                                    error = "";
-                                                                                    SOReport = "";
-
                                                                                     so = new Model.StandingOrder();
                                                                                     so.IBAN = merchantPayments[i].BeneficiaryAccount;
                                                                                     so.MapToTrans = merchantPayments[i].TransactionUniqueNumber;

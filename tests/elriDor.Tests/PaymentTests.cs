@@ -47,6 +47,25 @@ namespace elriDor.Tests
         }
 
         [Fact]
+        public void theTraceOfARunMasksPasswordsAndSecrets()
+        {
+            Global.getInstance("false").isTrace = true;
+            try
+            {
+                run(s => s.RTWorkProcess(null, null));
+            }
+            finally
+            {
+                Global.getInstance("false").isTrace = false;
+            }
+
+            Assert.Contains("client_secret = ****, PRODUCTION_client_secret = ****", log());
+            Assert.DoesNotContain("elridor-secret", log());
+            Assert.DoesNotContain("elridor-pass", log());
+            Assert.DoesNotContain("sms-pass", log());
+        }
+
+        [Fact]
         public void anEOBDRunPaysOneSOPerMerchantAndDay()
         {
             sql("UPDATE so_config SET eobd_time = @p0", hour(true));
