@@ -14,24 +14,19 @@ namespace elriDor
 
             // encrypt clear string valueToEncrypt with pass as key
 
-            var result = AES.SimpleCrypto.Encrypt(valueToEncrypt, pass);
-            
-            return result;
+            return AES.SimpleCrypto.Encrypt(valueToEncrypt, pass);
 
         }      
         
         /// <summary>
-        /// Decrypts exactly like AesDecryptString; the parameter takes the encrypted text despite
-        /// its name.
+        /// Decrypts exactly like AesDecryptString.
         /// </summary>
-        public string AESVerifyAndDecrypt(string valueToEncrypt, string pass)
+        public string AESVerifyAndDecrypt(string valueToDecrypt, string pass)
         {
 
             // decrypt encrypted  string valueToDecrypt with pass as key
 
-            string result = AES.SimpleCrypto.Decrypt(valueToEncrypt, pass);
-
-            return result;
+            return AES.SimpleCrypto.Decrypt(valueToDecrypt, pass);
 
         }
         
@@ -43,9 +38,7 @@ namespace elriDor
 
             // decrypt encrypted  string valueToDecrypt with pass as key
 
-            var result = AES.SimpleCrypto.Decrypt(valueToDecrypt, pass);
-
-            return result;
+            return AES.SimpleCrypto.Decrypt(valueToDecrypt, pass);
 
         }
         
