@@ -1492,8 +1492,7 @@ namespace elriDor
                                                                                     decimal beneficiaryAmount = decimal.Parse(merchantPayments[i].Amount) - merchantPayments[i].Tips;
                                                                                     decimal commission = Math.Ceiling((beneficiaryAmount) * (merchantPayments[i].Commission / 100) * 100) / 100;
                                                                                     decimal merchantAmount = beneficiaryAmount - commission;
-                                                                                    decimal wallets = merchantPayments[i].Tips;
-                                                                                    decimal total = merchantAmount + wallets; // wallet amounts 
+                                                                                    decimal total = merchantAmount + merchantPayments[i].Tips;
                                                                                     so.TotalCommission = commission;
                                                                                     so.TotalAmount = total;
                                                                                     // Exactly one source transaction per RT SO.
@@ -1872,23 +1871,23 @@ namespace elriDor
                                                                                         string reportFilePath = Global.getInstance("").generateRdlcReport(sOPaymentsFilterByPID);
                                                                                         if (!string.IsNullOrEmpty(reportFilePath) && !reportFilePath.ToLower().Equals("error"))
                                                                                         {
-                                                                                            string SOREcipient = "";
+                                                                                            string SORecipient = "";
                                                                                             // The recipient comes from the first detail row when
                                                                                             // emailing merchants is switched on. Otherwise the
                                                                                             // fixed internal address is used.
                                                                                             if (Global.getInstance("").sendEmailToMerchant)
                                                                                             {
-                                                                                                SOREcipient = sOPaymentsFilterByPID[0].MerchantEmail;
+                                                                                                SORecipient = sOPaymentsFilterByPID[0].MerchantEmail;
                                                                                             }
                                                                                             else
                                                                                             {
-                                                                                                SOREcipient = "so.reports@mail.example";
+                                                                                                SORecipient = "so.reports@mail.example";
                                                                                             }
                                                                                             // Two attachment names, comma-separated, built from
                                                                                             // the first row's SO reference.
                                                                                             string reportPath = sOPaymentsFilterByPID[0].SOReference + "_Report.pdf," + sOPaymentsFilterByPID[0].SOReference + "_Report.xls";
 
-                                                                                            bool isSent = Global.getInstance("").SendNewMailReport(SOREcipient, "Merchant Standing Order Payment Report", "", reportFilePath, reportPath);
+                                                                                            bool isSent = Global.getInstance("").SendNewMailReport(SORecipient, "Merchant Standing Order Payment Report", "", reportFilePath, reportPath);
 
                                                                                             if (isSent)
                                                                                             {
