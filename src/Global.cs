@@ -406,7 +406,7 @@ namespace elriDor
         /// </summary>
         public void callWebService(ref Model.RestAPIRequest request)
         {
-            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(request.URL);
+            WebRequest webRequest = WebRequest.Create(request.URL);
             webRequest.Method = request.methodType;
             foreach (KeyValuePair<string, string> header in request.headers ?? new Dictionary<string, string>())
             {
